@@ -1,0 +1,139 @@
+using System.Security.Cryptography;
+using Autofac;
+using Autofac.Extensions.DependencyInjection;
+using Microsoft.AspNetCore.Authentication;
+using Oblatix.ManicTime.Server.ActiveDirectory;
+using Oblatix.ManicTime.Server.AppInsights;
+using Oblatix.ManicTime.Server.Authentication.ManicTime;
+//JOIN using Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.MyTimelines;
+//JOIN using Oblatix.ManicTime.Server.PrimaryTeams;
+using Oblatix.ManicTime.Server.Security;
+using Oblatix.ManicTime.Server.Security.ServerRoles;
+//JOIN using Oblatix.ManicTime.Server.Ui;
+using Oblatix.ManicTime.Shared.AppSettings;
+using Oblatix.ManicTime.Shared.Database;
+using Oblatix.ManicTime.Shared.StartupServices;
+using Oblatix.ManicTime.Shared.Teams;
+using Oblatix.ManicTime.Shared.Users;
+
+namespace Oblatix.ManicTime.Server;
+
+public class Program
+{
+    public static async Task Main(string[] args)
+    {
+        var builder = WebApplication.CreateBuilder(args);
+        var container = BuildContainer(builder.Configuration);
+        builder.Host.UseServiceProviderFactory(new AutofacChildLifetimeScopeServiceProviderFactory(container));
+        builder.Services.AddDataProtectionKeyStorage(container);
+        builder.Services.AddControllers().AddNewtonsoftJson();
+        builder.Services.AddApplicationInsightsTelemetry();
+        builder.Services.Configure<AppInsightsSamplingSettings>(builder.Configuration.GetSection("AppInsightsSampling"));
+        builder.Services.AddAuthentication(ManicTimeAuthenticationModule.Scheme)
+            .AddScheme<AuthenticationSchemeOptions, BasicAuthenticationHandler>(ManicTimeAuthenticationModule.Scheme, null);
+        builder.Services.AddHostedService<StartupServicesHost>();
+
+        var app = builder.Build();
+        SetDataProtectionCryptoKey(container.Resolve<GlobalAppSettings>().GetSnapshot().DataDir());
+        await CreateAdministratorAsync(container, app.Configuration);
+
+        app.ConfigureAppInsights();
+        app.Use(async (context, next) =>
+        {
+            try
+            {
+                await next(context);
+            }
+            catch (OperationNotAuthorizedException) when (!context.Response.HasStarted)
+            {
+                context.Response.StatusCode = StatusCodes.Status403Forbidden;
+            }
+        });
+        app.UseAuthentication();
+        app.UseAuthorization();
+        //JOIN app.UseUi();
+        app.MapControllers();
+        await app.RunAsync();
+    }
+
+    private static IContainer BuildContainer(IConfiguration configuration)
+    {
+        var services = new ServiceCollection();
+        services.AddLogging(a => a.AddConfiguration(configuration.GetSection("Logging")).AddConsole());
+        services.AddHttpContextAccessor();
+        services.AddSingleton(TimeProvider.System);
+
+        var builder = new ContainerBuilder();
+        builder.Populate(services);
+        builder.RegisterInstance(configuration).As<IConfiguration>();
+        //JOIN builder.RegisterModule<AppServicesModule>();
+        //JOIN builder.RegisterModule<LicensingModule>();
+        //JOIN builder.RegisterModule<MyTimelinesModule>();
+        builder.RegisterModule<ManicTimeAuthenticationModule>();
+        //JOIN builder.RegisterPrimaryTeams();
+        builder.RegisterActiveDirectory();
+        builder.RegisterType<JsonStore>().SingleInstance();
+        builder.RegisterType<GlobalAppSettings>().SingleInstance();
+        builder.Register(a => a.Resolve<GlobalAppSettings>().GetSnapshot()).As<IGlobalAppSettingsSnapshot>();
+        builder.RegisterType<FileXmlRepository>().SingleInstance();
+        builder.RegisterType<UserDatabase>().As<IUserDatabase>().SingleInstance();
+        builder.RegisterType<ServerRoleDatabase>().SingleInstance();
+        builder.RegisterType<TeamDatabase>().SingleInstance();
+        builder.Register(a => a.Resolve<TeamDatabase>().Saved).As<IObservable<TeamSaved>>();
+        return builder.Build();
+    }
+
+    /// <summary>
+    /// The data-protection key files are encrypted with a key and IV made once and kept in the data
+    /// directory.
+    /// </summary>
+    private static void SetDataProtectionCryptoKey(string dataDir)
+    {
+        var path = Path.Combine(dataDir, "dp-keys.bin");
+        if (!File.Exists(path))
+        {
+            Directory.CreateDirectory(dataDir);
+            File.WriteAllBytes(path, RandomNumberGenerator.GetBytes(48));
+        }
+
+        var bytes = File.ReadAllBytes(path);
+        XmlAesCrypto.SetKey(bytes[..32]);
+        XmlAesCrypto.SetIv(bytes[32..]);
+    }
+
+    /// <summary>
+    /// On the first start, with no users yet, the administrator named by configuration is created
+    /// and given the role that grants every operation.
+    /// </summary>
+    private static async Task CreateAdministratorAsync(IContainer container, IConfiguration configuration)
+    {
+        var userName = configuration["Admin:UserName"];
+        var userDatabase = container.Resolve<IUserDatabase>();
+        if (string.IsNullOrEmpty(userName) || (await userDatabase.GetAllUsersAsync(default)).Length > 0)
+            return;
+
+        var user = ServerUser.CreateNew("ManicTime", userName.ToLowerInvariant(), userName, userName, null, null, null, null, null, 0, null)
+            with { Password = container.Resolve<PasswordHasher>().HashPassword(configuration["Admin:Password"]) };
+        user = await userDatabase.SaveAsync(user, default);
+        await container.Resolve<ServerRoleDatabase>().SaveAsync(
+            new ServerRole(0, "Administrator", Enum.GetValues<Operation>(), [user.UserId]), default);
+    }
+}
+
+/// <summary>
+/// Starts every registered <see cref="IStartupService"/> with the host and stops them with it.
+/// </summary>
+public class StartupServicesHost(IEnumerable<IStartupService> startupServices) : IHostedService
+{
+    public async Task StartAsync(CancellationToken cancellationToken)
+    {
+        foreach (var startupService in startupServices)
+            await startupService.StartAsync(cancellationToken);
+    }
+
+    public async Task StopAsync(CancellationToken cancellationToken)
+    {
+        foreach (var startupService in startupServices)
+            await startupService.StopAsync(cancellationToken);
+    }
+}
