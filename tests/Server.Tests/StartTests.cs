@@ -1,14 +1,15 @@
-using Oblatix.ManicTime.Shared.Users;
+using System.Net;
 
 namespace Server.Tests;
 
 public class StartTests(ServerFactory factory) : IClassFixture<ServerFactory>
 {
     [Fact]
-    public async Task FirstStartCreatesTheAdministrator()
+    public async Task TheAdministratorFromTheCommandLineSignsIn()
     {
-        factory.CreateClient();
-        var users = await factory.Resolve<IUserDatabase>().GetAllUsersAsync(default);
-        Assert.Equal(ServerFactory.AdminName, Assert.Single(users).Username);
+        const string route = "/ui-api/screenshotsSettings";
+        Assert.Equal(HttpStatusCode.OK, (await factory.CreateAdminClient().GetAsync(route)).StatusCode);
+        Assert.Equal(HttpStatusCode.Unauthorized, (await factory.CreateClient().GetAsync(route)).StatusCode);
+        Assert.Equal(HttpStatusCode.Unauthorized, (await factory.CreateClient(ServerFactory.AdminName, "wrong").GetAsync(route)).StatusCode);
     }
 }
