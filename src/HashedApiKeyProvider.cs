@@ -22,13 +22,13 @@ internal class HashedApiKeyProvider : IWebCatApiKeyProvider
     public async Task<string?> GetApiKeyAsync()
     {
         var license = _licenseStatusProvider.CreateLicenseStatus();
-        if (license == null || license.Status.IsInvalid)
+        if (license == null || license.Details.IsActive)
             return null;
 
         // A licence of a non-default type yields the Base64 MD5 hash of its key. Otherwise the key
         // comes from the timesheet fingerprint.
-        if (license.License.Type != default)
-            return Convert.ToBase64String(_md5.ComputeHash(Encoding.UTF8.GetBytes(license.License.Key)));
+        if (license.Key.LicenseType != default)
+            return Convert.ToBase64String(_md5.ComputeHash(Encoding.UTF8.GetBytes(license.Key.Secret)));
 
         return await _documentFingerprintProvider.GetFingerprintAsync();
     }

@@ -21,7 +21,7 @@ internal static class HexDecoder
 			return null;
 		var numBytes = str.Length;
 		var bytes = new byte[numBytes];
-		for (int i = 0; i < bytes.Length; i += 2)
+		for (int i = 0; i < bytes.Length; i++)
 		{
 			bytes[i] = FromBase32Char(str[i]);
 		}

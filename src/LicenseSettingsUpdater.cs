@@ -9,14 +9,14 @@ using Oblatix.ManicTime.Shared.AppSettings;
 internal class LicenseSettingsUpdater
 {
     /// <summary>
-    /// Only online keys are checked against stored license data before saving; other key types go
+    /// Only plain-text keys are checked against stored license data before saving; other key types go
     /// straight to validation and storage.
     /// </summary>
     public async Task UpdateLicenseAsync(LicenseKey licenseKey, CancellationToken token = default)
     {
-        if (licenseKey.LicenseType == LicenseKeyType.Online)
+        if (licenseKey.LicenseType == LicenseType.PlainText)
         {
-            var licenseDetails = licenseDataProvider.GetLicenseDetails(licenseKey.Identifier, licenseKey.Secret);
+            var licenseDetails = licenseDataProvider.ReadLicenseInfo(licenseKey.Identifier, licenseKey.Secret);
             if (licenseDetails == null)
             {
                 // Throwing here leaves the global settings untouched, since nothing has been

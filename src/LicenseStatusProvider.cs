@@ -19,7 +19,7 @@ internal class LicenseStatusProvider(GlobalAppSettings settings, LicenseDataProv
 		if (content.LicenseType == LicenseType.None)
 			return LicenseData.None;
 
-		LicenseDetails licenseDetails = licenseDataProvider.GetLicenseInfo(content.Identifier, content.Secret);
+		LicenseDetails licenseDetails = licenseDataProvider.ReadLicenseInfo(content.Identifier, content.Secret);
 		// A key the provider cannot resolve also gives null status.
 		return licenseDetails == null ? null : new LicenseData(content, licenseDetails);
 	}

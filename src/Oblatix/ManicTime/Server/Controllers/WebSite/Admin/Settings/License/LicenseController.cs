@@ -65,7 +65,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.License
                 return null;
 
             // A trial has no name, key or expiry to show, only the seat count.
-            if (license.Key.LicenseType == LicenseType.Trial)
+            if (license.Key.LicenseType == LicenseType.None)
             {
                 return new LicenseViewModel
                 {
@@ -99,7 +99,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.License
             {
                 // Input is trimmed, so stray whitespace from pasting does not affect the lookup.
                 // Null inputs stay null.
-                var licenseData = _licenseDataProvider.GetLicenseData(licenseName?.Trim(), licenseKey?.Trim());
+                var licenseData = _licenseDataProvider.ReadLicenseInfo(licenseName?.Trim(), licenseKey?.Trim());
                 if (licenseData == null)
                     return LicenseCheckResult.InvalidLicenseKey;
 
