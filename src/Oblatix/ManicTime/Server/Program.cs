@@ -66,8 +66,8 @@ public class Program
         var builder = new ContainerBuilder();
         builder.Populate(services);
         builder.RegisterInstance(configuration).As<IConfiguration>();
-        //JOIN builder.RegisterModule<AppServicesModule>();
-        //JOIN builder.RegisterModule<LicensingModule>();
+        builder.RegisterModule<AppServicesModule>();
+        builder.RegisterModule<LicensingModule>();
         //JOIN builder.RegisterModule<MyTimelinesModule>();
         builder.RegisterModule<ManicTimeAuthenticationModule>();
         //JOIN builder.RegisterPrimaryTeams();
