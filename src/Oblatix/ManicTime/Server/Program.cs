@@ -9,9 +9,13 @@ using Oblatix.ManicTime.Server.Authentication.ManicTime;
 //JOIN using Oblatix.ManicTime.Server.PrimaryTeams;
 using Oblatix.ManicTime.Server.Security;
 using Oblatix.ManicTime.Server.Security.ServerRoles;
-//JOIN using Oblatix.ManicTime.Server.Ui;
+using Oblatix.ManicTime.Server.TranslationServices;
+using Oblatix.ManicTime.Server.Ui;
+using Oblatix.ManicTime.Server.UiHandlers.App.PrivateContent.Components.Administration.EmailReports;
+using Oblatix.ManicTime.Server.UiHandlers.App.PrivateContent.Controls.UserPickerDropdown;
 using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.Database;
+using Oblatix.ManicTime.Shared.Mediator;
 using Oblatix.ManicTime.Shared.StartupServices;
 using Oblatix.ManicTime.Shared.Teams;
 using Oblatix.ManicTime.Shared.Users;
@@ -51,8 +55,9 @@ public class Program
         });
         app.UseAuthentication();
         app.UseAuthorization();
-        //JOIN app.UseUi();
+        app.UseUi();
         app.MapControllers();
+        app.MapUiRequests();
         await app.RunAsync();
     }
 
@@ -80,6 +85,10 @@ public class Program
         builder.RegisterType<ServerRoleDatabase>().SingleInstance();
         builder.RegisterType<TeamDatabase>().SingleInstance();
         builder.Register(a => a.Resolve<TeamDatabase>().Saved).As<IObservable<TeamSaved>>();
+        builder.RegisterAssemblyTypes(typeof(Program).Assembly).AsClosedTypesOf(typeof(IRequestHandler<,>));
+        builder.RegisterType<TranslationCache>().SingleInstance();
+        builder.RegisterType<EmailReportModelFactory>().SingleInstance();
+        builder.RegisterType<UserPickerUsersAndTeamsProvider>().SingleInstance();
         return builder.Build();
     }
 
