@@ -52,11 +52,11 @@ public class ServerFactory : WebApplicationFactory<Program>
     }
 
     /// <summary>
-    /// Runs code as the given user, with the operations of their server roles.
+    /// Runs code as the given user, with the operations of their server roles, until disposed.
     /// </summary>
-    public async Task<IDisposable> RunAsAsync(ServerUser user)
+    public IDisposable RunAs(ServerUser user)
     {
-        var token = await Resolve<ServerRoleDatabase>().CreateTokenAsync(user.UserId, default);
+        var token = Resolve<ServerRoleDatabase>().CreateTokenAsync(user.UserId, default).GetAwaiter().GetResult();
         return Resolve<IUserContextScopeFactory>().Create(new UserContext(user, token, SettingsScopes.User(user.UserId)));
     }
 
