@@ -1,0 +1,3 @@
+namespace Oblatix.ManicTime.Shared.Timelines.ChangeLogs;
+
+public record Change(int EntityId);
