@@ -5,15 +5,19 @@ using Microsoft.AspNetCore.Authentication;
 using Oblatix.ManicTime.Server.ActiveDirectory;
 using Oblatix.ManicTime.Server.AppInsights;
 using Oblatix.ManicTime.Server.Authentication.ManicTime;
-//JOIN using Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.MyTimelines;
+using Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.MyTimelines;
 //JOIN using Oblatix.ManicTime.Server.PrimaryTeams;
 using Oblatix.ManicTime.Server.Security;
 using Oblatix.ManicTime.Server.Security.ServerRoles;
+using Oblatix.ManicTime.Server.ServerTagging;
 //JOIN using Oblatix.ManicTime.Server.Ui;
 using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.Database;
 using Oblatix.ManicTime.Shared.StartupServices;
+using Oblatix.ManicTime.Shared.Tagging;
 using Oblatix.ManicTime.Shared.Teams;
+using Oblatix.ManicTime.Shared.Timelines;
+using Oblatix.ManicTime.Shared.Timelines.Locking;
 using Oblatix.ManicTime.Shared.Users;
 
 namespace Oblatix.ManicTime.Server;
@@ -68,7 +72,7 @@ public class Program
         builder.RegisterInstance(configuration).As<IConfiguration>();
         //JOIN builder.RegisterModule<AppServicesModule>();
         //JOIN builder.RegisterModule<LicensingModule>();
-        //JOIN builder.RegisterModule<MyTimelinesModule>();
+        builder.RegisterModule<MyTimelinesModule>();
         builder.RegisterModule<ManicTimeAuthenticationModule>();
         //JOIN builder.RegisterPrimaryTeams();
         builder.RegisterActiveDirectory();
@@ -80,6 +84,10 @@ public class Program
         builder.RegisterType<ServerRoleDatabase>().SingleInstance();
         builder.RegisterType<TeamDatabase>().SingleInstance();
         builder.Register(a => a.Resolve<TeamDatabase>().Saved).As<IObservable<TeamSaved>>();
+        builder.RegisterType<TimelineService>().As<ITimelineService>().SingleInstance();
+        builder.RegisterType<ServerTagTimelineService>().SingleInstance();
+        builder.RegisterType<TagImportService>().SingleInstance();
+        builder.RegisterType<TimelineLockService>().SingleInstance();
         return builder.Build();
     }
 

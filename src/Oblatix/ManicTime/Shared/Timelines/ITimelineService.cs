@@ -7,6 +7,7 @@ public class Timeline
     public int UserId => OwnerId;
     public string SchemaName { get; set; }
     public string DisplayName { get; set; }
+    public string[] Tags { get; set; } = [];
 }
 
 public interface ITimelineService

@@ -1,0 +1,3 @@
+namespace Oblatix.ManicTime.Server;
+
+public class OperationValidationException(string message) : Exception(message);
