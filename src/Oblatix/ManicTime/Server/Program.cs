@@ -6,7 +6,7 @@ using Microsoft.AspNetCore.Authentication;
 using Oblatix.ManicTime.Server.ActiveDirectory;
 using Oblatix.ManicTime.Server.AppInsights;
 using Oblatix.ManicTime.Server.Authentication.ManicTime;
-//JOIN using Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.MyTimelines;
+using Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.MyTimelines;
 //JOIN using Oblatix.ManicTime.Server.PrimaryTeams;
 using Oblatix.ManicTime.Server.Security;
 using Oblatix.ManicTime.Server.Security.ServerRoles;
@@ -14,11 +14,15 @@ using Oblatix.ManicTime.Server.TranslationServices;
 using Oblatix.ManicTime.Server.Ui;
 using Oblatix.ManicTime.Server.UiHandlers.App.PrivateContent.Components.Administration.EmailReports;
 using Oblatix.ManicTime.Server.UiHandlers.App.PrivateContent.Controls.UserPickerDropdown;
+using Oblatix.ManicTime.Server.ServerTagging;
 using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.Database;
 using Oblatix.ManicTime.Shared.Mediator;
 using Oblatix.ManicTime.Shared.StartupServices;
+using Oblatix.ManicTime.Shared.Tagging;
 using Oblatix.ManicTime.Shared.Teams;
+using Oblatix.ManicTime.Shared.Timelines;
+using Oblatix.ManicTime.Shared.Timelines.Locking;
 using Oblatix.ManicTime.Shared.Users;
 
 namespace Oblatix.ManicTime.Server;
@@ -75,7 +79,7 @@ public class Program
         builder.RegisterInstance(configuration).As<IConfiguration>();
         builder.RegisterModule<AppServicesModule>();
         builder.RegisterModule<LicensingModule>();
-        //JOIN builder.RegisterModule<MyTimelinesModule>();
+        builder.RegisterModule<MyTimelinesModule>();
         builder.RegisterModule<ManicTimeAuthenticationModule>();
         //JOIN builder.RegisterPrimaryTeams();
         builder.RegisterActiveDirectory();
@@ -91,6 +95,10 @@ public class Program
         builder.RegisterType<TranslationCache>().SingleInstance();
         builder.RegisterType<EmailReportModelFactory>().SingleInstance();
         builder.RegisterType<UserPickerUsersAndTeamsProvider>().SingleInstance();
+        builder.RegisterType<TimelineService>().As<ITimelineService>().SingleInstance();
+        builder.RegisterType<ServerTagTimelineService>().SingleInstance();
+        builder.RegisterType<TagImportService>().SingleInstance();
+        builder.RegisterType<TimelineLockService>().SingleInstance();
         return builder.Build();
     }
 
