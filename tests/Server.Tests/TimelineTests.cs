@@ -26,8 +26,7 @@ public class TimelineTests(ServerFactory factory) : IClassFixture<ServerFactory>
     private async Task<Exception> MergeAsync(string sourceKey, params Operation[] operations)
     {
         var user = await factory.AddUserAsync(Guid.NewGuid().ToString("N") + "@example.com", "pass", operations);
-        var token = await factory.Resolve<ServerRoleDatabase>().CreateTokenAsync(user.UserId, default);
-        using (factory.Resolve<IUserContextScopeFactory>().Create(new UserContext(user, token, SettingsScopes.User(user.UserId))))
+        using (factory.RunAs(user))
             return await Record.ExceptionAsync(() => factory.Resolve<MyTimelinesControllerService>().MergeTimelineIntoServerTagTimelineAsync(sourceKey, default));
     }
 
