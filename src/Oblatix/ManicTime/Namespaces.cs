@@ -36,6 +36,7 @@ namespace Oblatix.ManicTime.Shared.ServerNotifications.EventArgs { }
 namespace Oblatix.ManicTime.Shared.ServerRolesAndPermissions { }
 namespace Oblatix.ManicTime.Shared.Summaries { }
 namespace Oblatix.ManicTime.Shared.TimeSheets.WorkDays { }
+namespace Oblatix.ManicTime.Shared.Ui { } // JOIN: goes when UiRequestJsonOptions is joined
 namespace Oblatix.ManicTime.Shared.Teams.UserGroups { }
 namespace Oblatix.ManicTime.Shared.Users.Management { }
 namespace Oblatix.ManicTime.Shared.Users.TotpMultiFactorAuthentication { }

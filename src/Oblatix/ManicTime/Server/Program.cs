@@ -7,11 +7,13 @@ using Oblatix.ManicTime.Server.AppInsights;
 using Oblatix.ManicTime.Server.Authentication.ManicTime;
 //JOIN using Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.MyTimelines;
 //JOIN using Oblatix.ManicTime.Server.PrimaryTeams;
+using Oblatix.ManicTime.Server.ProductivityAndCategories.AutomaticCategoryAssignment.WebCat.ApiKeyProvider;
 using Oblatix.ManicTime.Server.Security;
 using Oblatix.ManicTime.Server.Security.ServerRoles;
 //JOIN using Oblatix.ManicTime.Server.Ui;
 using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.Database;
+using Oblatix.ManicTime.Shared.DocumentDb;
 using Oblatix.ManicTime.Shared.StartupServices;
 using Oblatix.ManicTime.Shared.Teams;
 using Oblatix.ManicTime.Shared.Users;
@@ -80,6 +82,13 @@ public class Program
         builder.RegisterType<ServerRoleDatabase>().SingleInstance();
         builder.RegisterType<TeamDatabase>().SingleInstance();
         builder.Register(a => a.Resolve<TeamDatabase>().Saved).As<IObservable<TeamSaved>>();
+        builder.RegisterType<DocumentDatabase>().SingleInstance();
+        builder.RegisterType<DocumentFingerprintProvider>().SingleInstance();
+        builder.RegisterType<CloudWebCatApiKeyProvider>().SingleInstance();
+        //JOIN builder.RegisterType<HashedApiKeyProvider>().SingleInstance();
+        builder.Register<IWebCatApiKeyProvider>(a => a.Resolve<GlobalAppSettings>().GetSnapshot().MultitenancyEnabled()
+            ? a.Resolve<CloudWebCatApiKeyProvider>()
+            : throw new NotSupportedException()).SingleInstance(); //JOIN line becomes: : a.Resolve<HashedApiKeyProvider>()).SingleInstance();
         return builder.Build();
     }
 
