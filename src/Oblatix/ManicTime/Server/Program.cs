@@ -8,6 +8,7 @@ using Oblatix.ManicTime.Server.AppInsights;
 using Oblatix.ManicTime.Server.Authentication.ManicTime;
 using Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.MyTimelines;
 //JOIN using Oblatix.ManicTime.Server.PrimaryTeams;
+using Oblatix.ManicTime.Server.ProductivityAndCategories.AutomaticCategoryAssignment.WebCat.ApiKeyProvider;
 using Oblatix.ManicTime.Server.Security;
 using Oblatix.ManicTime.Server.Security.ServerRoles;
 using Oblatix.ManicTime.Server.TranslationServices;
@@ -18,6 +19,7 @@ using Oblatix.ManicTime.Server.ServerTagging;
 using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.Database;
 using Oblatix.ManicTime.Shared.Mediator;
+using Oblatix.ManicTime.Shared.DocumentDb;
 using Oblatix.ManicTime.Shared.StartupServices;
 using Oblatix.ManicTime.Shared.Tagging;
 using Oblatix.ManicTime.Shared.Teams;
@@ -99,6 +101,13 @@ public class Program
         builder.RegisterType<ServerTagTimelineService>().SingleInstance();
         builder.RegisterType<TagImportService>().SingleInstance();
         builder.RegisterType<TimelineLockService>().SingleInstance();
+        builder.RegisterType<DocumentDatabase>().SingleInstance();
+        builder.RegisterType<DocumentFingerprintProvider>().SingleInstance();
+        builder.RegisterType<CloudWebCatApiKeyProvider>().SingleInstance();
+        builder.RegisterType<HashedApiKeyProvider>().SingleInstance();
+        builder.Register<IWebCatApiKeyProvider>(a => a.Resolve<GlobalAppSettings>().GetSnapshot().MultitenancyEnabled()
+            ? a.Resolve<CloudWebCatApiKeyProvider>()
+            : a.Resolve<HashedApiKeyProvider>()).SingleInstance();
         return builder.Build();
     }
 
