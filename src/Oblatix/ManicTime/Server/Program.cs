@@ -6,12 +6,22 @@ using Oblatix.ManicTime.Server.ActiveDirectory;
 using Oblatix.ManicTime.Server.AppInsights;
 using Oblatix.ManicTime.Server.Authentication.ManicTime;
 //JOIN using Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.MyTimelines;
-//JOIN using Oblatix.ManicTime.Server.PrimaryTeams;
+using Oblatix.ManicTime.Server.LeaveOfAbsence;
+using Oblatix.ManicTime.Server.LeaveOfAbsence.AllowedLeaves;
+using Oblatix.ManicTime.Server.Notifications;
+using Oblatix.ManicTime.Server.Plugins.TagCombinationsStore;
+using Oblatix.ManicTime.Server.PrimaryTeams;
+using Oblatix.ManicTime.Server.Reports.Diagnostics;
 using Oblatix.ManicTime.Server.Security;
 using Oblatix.ManicTime.Server.Security.ServerRoles;
+using Oblatix.ManicTime.Server.Teams;
 //JOIN using Oblatix.ManicTime.Server.Ui;
+using Oblatix.ManicTime.Server.Users;
+using Oblatix.ManicTime.Server.Users.Filtering;
 using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.Database;
+using Oblatix.ManicTime.Shared.Multitenancy;
+using Oblatix.ManicTime.Shared.ProductivityAndCategories.Settings;
 using Oblatix.ManicTime.Shared.StartupServices;
 using Oblatix.ManicTime.Shared.Teams;
 using Oblatix.ManicTime.Shared.Users;
@@ -70,7 +80,7 @@ public class Program
         //JOIN builder.RegisterModule<LicensingModule>();
         //JOIN builder.RegisterModule<MyTimelinesModule>();
         builder.RegisterModule<ManicTimeAuthenticationModule>();
-        //JOIN builder.RegisterPrimaryTeams();
+        builder.RegisterPrimaryTeams();
         builder.RegisterActiveDirectory();
         builder.RegisterType<JsonStore>().SingleInstance();
         builder.RegisterType<GlobalAppSettings>().SingleInstance();
@@ -80,6 +90,18 @@ public class Program
         builder.RegisterType<ServerRoleDatabase>().SingleInstance();
         builder.RegisterType<TeamDatabase>().SingleInstance();
         builder.Register(a => a.Resolve<TeamDatabase>().Saved).As<IObservable<TeamSaved>>();
+        builder.RegisterType<UserService>().AsSelf().As<IUserService>().SingleInstance();
+        builder.RegisterType<LeaveService>().SingleInstance();
+        builder.RegisterType<LeaveTypeDatabase>().SingleInstance();
+        builder.RegisterType<AnnualLeaveDatabase>().SingleInstance();
+        builder.RegisterType<NotificationService>().SingleInstance();
+        builder.RegisterType<TagCombinationListDatabase>().SingleInstance();
+        builder.RegisterType<ScreenshotsDiagnosticsService>().SingleInstance();
+        builder.RegisterType<AssignmentUpdaterFactory>().SingleInstance();
+        builder.RegisterType<MultitenancySettings>().As<IMultitenancySettings>().SingleInstance();
+        builder.RegisterType<WindowsUserFinder>().As<IWindowsUserFinder>().SingleInstance();
+        builder.RegisterType<TeamMembersChecker>().SingleInstance();
+        builder.RegisterType<VisibleUsersChecker>().SingleInstance();
         return builder.Build();
     }
 
@@ -103,18 +125,20 @@ public class Program
 
     /// <summary>
     /// On the first start, with no users yet, the administrator named by configuration is created
-    /// and given the role that grants every operation.
+    /// and unlocked with the configured password, and given the role that grants every operation.
     /// </summary>
     private static async Task CreateAdministratorAsync(IContainer container, IConfiguration configuration)
     {
         var userName = configuration["Admin:UserName"];
-        var userDatabase = container.Resolve<IUserDatabase>();
-        if (string.IsNullOrEmpty(userName) || (await userDatabase.GetAllUsersAsync(default)).Length > 0)
+        if (string.IsNullOrEmpty(userName) || (await container.Resolve<IUserDatabase>().GetAllUsersAsync(default)).Length > 0)
             return;
 
-        var user = ServerUser.CreateNew("ManicTime", userName.ToLowerInvariant(), userName, userName, null, null, null, null, null, 0, null)
-            with { Password = container.Resolve<PasswordHasher>().HashPassword(configuration["Admin:Password"]) };
-        user = await userDatabase.SaveAsync(user, default);
+        var userService = container.Resolve<UserService>();
+        var tokenGenerator = container.Resolve<TokenGenerator>();
+        var lockSecret = tokenGenerator.Generate();
+        await userService.CreateUserAsync(userService.CreateUserSource(userName, userName, lockSecret: lockSecret), default);
+        var user = await userService.UnlockUserAsync(userService.CreateUserSource(userName, userName, configuration["Admin:Password"],
+            tokenGenerator.Generate(), tokenGenerator.Generate(), lockSecret), default);
         await container.Resolve<ServerRoleDatabase>().SaveAsync(
             new ServerRole(0, "Administrator", Enum.GetValues<Operation>(), [user.UserId]), default);
     }

@@ -42,7 +42,7 @@ namespace Oblatix.ManicTime.Server.Users
                 // The user is saved as deleted before references are removed, and the cleanup uses
                 // the returned saved user rather than the loaded one.
                 var deletedUser = await _userDatabase.SaveAsync(userToDelete.Delete(), cancellationToken).ConfigureAwait(false);
-                await RemoveAllUserReferencesAsync(deletedUser, cancellationToken).ConfigureAwait(false);
+                await RemoveAllUserReferences(deletedUser, cancellationToken).ConfigureAwait(false);
             }
         }
 
@@ -97,7 +97,7 @@ namespace Oblatix.ManicTime.Server.Users
             if (user == null)
             {
                 user = (await _userDatabase.GetAsync(UserDatabaseQuery.All
-                       .WithUserNames([manicTimeUser.UserName]), cancellationToken).ConfigureAwait(false)).FirstOrDefault();
+                       .WithUserNames([manicTimeUser.Username]), cancellationToken).ConfigureAwait(false)).FirstOrDefault();
             }
 
             var hashedPasswordV3 = manicTimeUser.HashedPassword;

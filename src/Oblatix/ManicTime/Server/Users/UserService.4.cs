@@ -10,10 +10,7 @@ using JetBrains.Annotations;
 
 namespace Oblatix.ManicTime.Server.Users;
 
-public partial class UserService(
-	IGlobalAppSettings globalAppSettings,
-	IMayRunInBackground mayRunInBackground,
-	IUserDatabase userDatabase) : IUserService
+public partial class UserService : IUserService
 {
 	[SuppressMessage("Critical Code Smell", "S3877:Exceptions should not be thrown from unexpected methods", Justification = "Singleton")]
 	public async Task<ServerUser> ForgetPasswordAsync(ManicTimeUser manicTimeUser, CancellationToken cancellationToken = default)

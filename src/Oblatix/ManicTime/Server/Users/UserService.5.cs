@@ -96,11 +96,11 @@ namespace Oblatix.ManicTime.Server.Users
         /// </summary>
         public async Task<bool> IsUserCountBelowLicenseLimitAsync(CancellationToken cancellationToken)
         {
-            var licenseInfo = _licenseReader.rsc();
+            var licenseInfo = _licenseReader.CreateLicenseStatus();
             var users = await  _userDatabase.GetAsync(UserDatabaseQuery.All with { IncludeArchived = false }, cancellationToken).ConfigureAwait(false);
             // Archived users do not count against the limit. Without license info the limit falls
             // back to 1, so only the first active user fits.
-            return users.Length < (licenseInfo?.zbm.zbq ?? 1);
+            return users.Length < (licenseInfo?.Details.SeatCount ?? 1);
         }
 
         /// <summary>
@@ -121,7 +121,7 @@ namespace Oblatix.ManicTime.Server.Users
             if (serverUser == null)
                 return null;
 
-            var lockedUser = serverUser.Lock(SecretEncoder.cob(manicTimeUser2.LockSecret));
+            var lockedUser = serverUser.Lock(SecretEncoder.Encode(manicTimeUser2.LockSecret));
             return await _userDatabase.SaveAsync(lockedUser, cancellationToken).ConfigureAwait(false);
         }
     }

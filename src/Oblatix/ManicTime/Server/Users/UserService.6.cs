@@ -54,7 +54,7 @@ public partial class UserService : IUserService
         {
             // Users are processed one at a time; if one call throws, the remaining users are left
             // for the next run, and earlier ones stay cleaned.
-            await RemoveAllUserReferencesAsync(user, cancellationToken).ConfigureAwait(false);
+            await RemoveAllUserReferences(user, cancellationToken).ConfigureAwait(false);
         }
     }
     

@@ -18,6 +18,8 @@ public class WindowsUser : IUserSource
     public string UserType => "Windows";
     public string UserKey { get; }
     public string Username { get; }
+    public string WindowsDomainAlias => Username?.Split('\\') is [var domain, _] ? domain : null;
+    public string WindowsDomainSid => new System.Security.Principal.SecurityIdentifier(UserKey).AccountDomainSid?.Value;
 
     public WindowsUser(string securityId, string username,
         Func<string, CancellationToken, Task<UserDetails>> getUserDetailsBySidAsync = null)

@@ -29,6 +29,11 @@ public interface IGlobalAppSettingsUpdater : IGlobalAppSettingsSnapshot, IDispos
     IEnumerable<string> GetAllRootKeys();
 
     Task CommitAsync(CancellationToken cancellationToken);
+
+    /// <summary>
+    /// The global scope's updater, committed with this one (this one for the global scope).
+    /// </summary>
+    IGlobalAppSettingsUpdater Global { get; }
 }
 
 /// <summary>
@@ -143,7 +148,11 @@ public class GlobalAppSettings(IConfiguration configuration)
     private class Updater(GlobalAppSettings owner, SettingsScope scope, JsonObject[] layers)
         : Snapshot(owner, layers), IGlobalAppSettingsUpdater
     {
+        private Updater _global;
+
         private JsonObject Values => Layers[^1];
+
+        public IGlobalAppSettingsUpdater Global => scope.Id == null ? this : _global ??= new Updater(Owner, SettingsScopes.Global, [Layers[0]]);
 
         public void Set<T>(string key, T value)
         {
@@ -165,6 +174,7 @@ public class GlobalAppSettings(IConfiguration configuration)
 
         public Task CommitAsync(CancellationToken cancellationToken)
         {
+            _global?.CommitAsync(cancellationToken);
             Owner.Save(scope, Values);
             return Task.CompletedTask;
         }

@@ -1,0 +1,3 @@
+namespace Oblatix.ManicTime.Server;
+
+public class NotFoundException(string message) : Exception(message);
