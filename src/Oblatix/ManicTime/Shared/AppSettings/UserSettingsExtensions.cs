@@ -1,6 +1,7 @@
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using Microsoft.Extensions.Logging;
+using Oblatix.ManicTime.Server.Mailing.EmailReport;
 
 namespace Oblatix.ManicTime.Shared.AppSettings;
 
@@ -31,7 +32,7 @@ public static class UserSettingsExtensions
     /// </summary>
     public static void CollectUserEmailReportGarbage(this IGlobalAppSettingsUpdater settings, int userId, ILogger logger, TimeProvider timeProvider)
     {
-        var reports = settings.Global.Get<EmailReportRecipients[]>(EmailReportsKey);
+        var reports = settings.Global.Get<EmailReport[]>(EmailReportsKey);
         var changed = reports?.Where(a => a.Recipients?.Contains(userId) == true).ToArray() ?? [];
         if (changed.Length == 0)
             return;
@@ -39,11 +40,5 @@ public static class UserSettingsExtensions
         settings.Global.Set(EmailReportsKey, reports.Select(a => a with { Recipients = a.Recipients?.Where(b => b != userId).ToArray() }));
         foreach (var report in changed)
             logger.LogInformation("User {UserId} removed from the recipients of the e-mail report {Report}.", userId, report.Name);
-    }
-
-    private record EmailReportRecipients(string Id, string Name, int[] Recipients)
-    {
-        [JsonExtensionData]
-        public Dictionary<string, JsonElement> Other { get; init; }
     }
 }
