@@ -36,7 +36,25 @@ public class JsonStore(IConfiguration configuration)
 
     public void Update<T>(string name, Action<List<T>> change) => Update<T, bool>(name, items => { change(items); return true; });
 
-    public static int NextId<T>(List<T> items, Func<T, int> id) => items.Select(id).DefaultIfEmpty().Max() + 1;
+    /// <summary>
+    /// Saves an item in place of the one with its id; an item with id 0 gets an id never given
+    /// before in the collection.
+    /// </summary>
+    public T Save<T>(string name, T item, Func<T, int> id, Func<T, int, T> withId) =>
+        Update<T, T>(name, items =>
+        {
+            if (id(item) == 0)
+                item = withId(item, Update<int, int>(name + ".lastId", last =>
+                {
+                    var next = Math.Max(last.SingleOrDefault(), items.Select(id).DefaultIfEmpty().Max()) + 1;
+                    last.Clear();
+                    last.Add(next);
+                    return next;
+                }));
+            items.RemoveAll(a => id(a) == id(item));
+            items.Add(item);
+            return item;
+        });
 
     private List<T> Load<T>(string name)
     {

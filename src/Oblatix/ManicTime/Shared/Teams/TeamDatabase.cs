@@ -30,14 +30,7 @@ public class TeamDatabase(JsonStore store)
 
     public Task<Team> SaveAsync(Team team, CancellationToken cancellationToken)
     {
-        team = store.Update<Team, Team>(Name, teams =>
-        {
-            if (team.Id == 0)
-                team = team with { Id = JsonStore.NextId(teams, a => a.Id) };
-            teams.RemoveAll(a => a.Id == team.Id);
-            teams.Add(team);
-            return team;
-        });
+        team = store.Save(Name, team, a => a.Id, (a, id) => a with { Id = id });
         _saved.OnNext(new TeamSaved(team));
         return Task.FromResult(team);
     }

@@ -66,17 +66,8 @@ public class UserDatabase(JsonStore store) : IUserDatabase
     public Task<ServerUser[]> GetUsersAsync(CancellationToken cancellationToken = default, params int[] userIds) =>
         GetAsync(UserDatabaseQuery.All.WithUserIds(userIds), cancellationToken);
 
-    public Task<ServerUser> SaveAsync(ServerUser user, CancellationToken cancellationToken)
-    {
-        return Task.FromResult(store.Update<ServerUser, ServerUser>(Name, users =>
-        {
-            if (user.UserId == 0)
-                user = user with { UserId = JsonStore.NextId(users, a => a.UserId) };
-            users.RemoveAll(a => a.UserId == user.UserId);
-            users.Add(user);
-            return user;
-        }));
-    }
+    public Task<ServerUser> SaveAsync(ServerUser user, CancellationToken cancellationToken) =>
+        Task.FromResult(store.Save(Name, user, a => a.UserId, (a, id) => a with { UserId = id }));
 
     public Task DeleteAsync(int userId, CancellationToken cancellationToken)
     {

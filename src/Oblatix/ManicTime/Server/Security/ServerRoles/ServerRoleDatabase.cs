@@ -13,17 +13,8 @@ public class ServerRoleDatabase(JsonStore store)
 
     public Task<ServerRole[]> GetAllAsync(CancellationToken cancellationToken) => Task.FromResult(store.Read<ServerRole>(Name));
 
-    public Task<ServerRole> SaveAsync(ServerRole role, CancellationToken cancellationToken)
-    {
-        return Task.FromResult(store.Update<ServerRole, ServerRole>(Name, roles =>
-        {
-            if (role.Id == 0)
-                role = role with { Id = JsonStore.NextId(roles, a => a.Id) };
-            roles.RemoveAll(a => a.Id == role.Id);
-            roles.Add(role);
-            return role;
-        }));
-    }
+    public Task<ServerRole> SaveAsync(ServerRole role, CancellationToken cancellationToken) =>
+        Task.FromResult(store.Save(Name, role, a => a.Id, (a, id) => a with { Id = id }));
 
     public async Task<AuthorizationToken> CreateTokenAsync(int userId, CancellationToken cancellationToken)
     {
