@@ -8,7 +8,6 @@ namespace Oblatix.ManicTime.Server.Clients { }
 namespace Oblatix.ManicTime.Server.Configuration { }
 namespace Oblatix.ManicTime.Server.Integrations.ActiveDirectory { }
 namespace Oblatix.ManicTime.Server.Mail { }
-namespace Oblatix.ManicTime.Server.Mailing { }
 namespace Oblatix.ManicTime.Server.Maintenance.Licensing { }
 namespace Oblatix.ManicTime.Server.ManicTimeTransfer.ExportModels { }
 namespace Oblatix.ManicTime.Server.Maps { }
@@ -30,7 +29,6 @@ namespace Oblatix.ManicTime.Shared.Cookies { }
 namespace Oblatix.ManicTime.Shared.Extensions { }
 namespace Oblatix.ManicTime.Shared.Features { }
 namespace Oblatix.ManicTime.Shared.LeaveOfAbsence.AllowedLeaves { }
-namespace Oblatix.ManicTime.Shared.ProductivityAndCategories.Settings { }
 namespace Oblatix.ManicTime.Shared.Registration { }
 namespace Oblatix.ManicTime.Shared.ServerNotifications.EventArgs { }
 namespace Oblatix.ManicTime.Shared.ServerRolesAndPermissions { }
