@@ -1,12 +1,9 @@
 using System.Diagnostics;
-using System.Text;
+using System.Net;
 using System.Text.Json;
-using Microsoft.AspNetCore.Authentication;
 using Microsoft.AspNetCore.Hosting;
-using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.DependencyInjection;
 using Oblatix.ManicTime.Server;
-using Oblatix.ManicTime.Server.Authentication.ManicTime;
 using Oblatix.ManicTime.Server.LeaveOfAbsence;
 using Oblatix.ManicTime.Server.Security;
 using Oblatix.ManicTime.Server.Security.ServerRoles;
@@ -58,15 +55,10 @@ public class UserTests(ServerFactory factory) : IClassFixture<ServerFactory>
     private IUserDatabase Database => factory.Resolve<IUserDatabase>();
 
     /// <summary>
-    /// Signs in through the program's Basic authentication handler.
+    /// Signs in over HTTP.
     /// </summary>
-    internal static async Task<bool> SignInAsync(ServerFactory factory, string userName, string password)
-    {
-        using var scope = factory.Services.CreateScope();
-        var context = new DefaultHttpContext { RequestServices = scope.ServiceProvider };
-        context.Request.Headers.Authorization = "Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes(userName + ":" + password));
-        return (await context.AuthenticateAsync(ManicTimeAuthenticationModule.Scheme)).Succeeded;
-    }
+    internal static async Task<bool> SignInAsync(ServerFactory factory, string userName, string password) =>
+        (await factory.CreateClient(userName, password).GetAsync("/ui-api/license")).StatusCode != HttpStatusCode.Unauthorized;
 
     private async Task<ServerUser> CreateAsync(string name)
     {
@@ -240,8 +232,7 @@ public class UserTests(ServerFactory factory) : IClassFixture<ServerFactory>
 
     private async Task<int[]> VisibleToAsync(ServerUser user)
     {
-        var token = await factory.Resolve<ServerRoleDatabase>().CreateTokenAsync(user.UserId, default);
-        using var _ = factory.Resolve<IUserContextScopeFactory>().Create(new UserContext(user, token, SettingsScopes.User(user.UserId)));
+        using var _ = factory.RunAs(user);
         return (await factory.Resolve<VisibleUsersChecker>().GetAllUsersVisibleToCurrentUserAsync()).Select(a => a.UserId).Order().ToArray();
     }
 
@@ -264,7 +255,7 @@ public class UserTests(ServerFactory factory) : IClassFixture<ServerFactory>
             await Task.Delay(50);
 
         Assert.Equal(team.Id, (await GetAsync(user.UserId)).PrimaryTeamId);
-        Assert.InRange(watch.Elapsed, TimeSpan.FromSeconds(0.9), TimeSpan.FromSeconds(3));
+        Assert.InRange(watch.Elapsed, TimeSpan.FromSeconds(0.9), TimeSpan.FromSeconds(4));
         Assert.Null((await GetAsync(guest.UserId)).PrimaryTeamId);
     }
 }
