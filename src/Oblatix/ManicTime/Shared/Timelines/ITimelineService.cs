@@ -6,7 +6,6 @@ public class Timeline
     public int OwnerId { get; set; }
     public int UserId => OwnerId;
     public string SchemaName { get; set; }
-    public string DisplayName { get; set; }
     public string[] Tags { get; set; } = [];
 }
 
