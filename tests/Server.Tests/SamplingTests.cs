@@ -32,6 +32,26 @@ public class SamplingTests
     }
 
     [Fact]
+    public void EveryExcludedTypeIsKeptWhole()
+    {
+        using var factory = new ServerFactory();
+        var run = factory.WithWebHostBuilder(b => b.UseSetting("AppInsightsSampling:Percentage", "10")
+            .UseSetting("AppInsightsSampling:ExcludedTypes:0", "Request").UseSetting("AppInsightsSampling:ExcludedTypes:1", "Event"));
+        var sink = run.Services.GetRequiredService<TelemetryConfiguration>().DefaultTelemetrySink;
+        var passed = new List<ITelemetry>();
+        sink.TelemetryChannel = new Channel(passed);
+        for (var i = 0; i < 1000; i++)
+        {
+            foreach (ITelemetry item in new ITelemetry[] { new RequestTelemetry(), new EventTelemetry("e"), new TraceTelemetry("t") })
+                sink.TelemetryProcessors[0].Process(item);
+        }
+
+        Assert.Equal(1000, passed.Count(a => a is RequestTelemetry));
+        Assert.Equal(1000, passed.Count(a => a is EventTelemetry));
+        Assert.InRange(passed.Count(a => a is TraceTelemetry), 1, 300);
+    }
+
+    [Fact]
     public void ExcludedCategoryPrefixOrSeverityKeepsTheItem()
     {
         var passed = new List<ITelemetry>();
@@ -50,5 +70,14 @@ public class SamplingTests
     private class Collector(List<ITelemetry> items) : ITelemetryProcessor
     {
         public void Process(ITelemetry item) => items.Add(item);
+    }
+
+    private class Channel(List<ITelemetry> items) : ITelemetryChannel
+    {
+        public bool? DeveloperMode { get; set; }
+        public string EndpointAddress { get; set; }
+        public void Send(ITelemetry item) => items.Add(item);
+        public void Flush() { }
+        public void Dispose() { }
     }
 }

@@ -30,6 +30,8 @@ public class SetupAndScreenshotsTests(ServerFactory factory) : IClassFixture<Ser
     public async Task SetupGivesTheStoredFileAndChecksClientUsers()
     {
         var client = factory.CreateAdminClient();
+        Assert.Equal("""{"server":null,"_override":"forbid"}""", await client.GetStringAsync("/ui-api/setup"));
+        Assert.Contains("\"url\": \"http://localhost\"", await (await client.PostAsync("/ui-api/setup", null)).Content.ReadAsStringAsync());
         using (var updater = await factory.Resolve<GlobalAppSettings>().GetUpdaterForGlobalScopeAsync(default))
         {
             updater.Set("deploymentFile", new DeploymentFileDto { Server = new ClientSettingsServerDto { Url = "http://tracker" } });

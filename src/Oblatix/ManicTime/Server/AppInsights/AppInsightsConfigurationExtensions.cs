@@ -43,11 +43,11 @@ namespace Oblatix.ManicTime.Server.AppInsights
                             samplingSettings.ExcludedMinSeverityLevel));
                 }
 
-                // Despite the name, these types go to the sampler's included-types argument, so
-                // only they are sampled.
+                // These types go to the sampler's excluded-types argument, a list separated by ';',
+                // so they are never sampled.
                 string? includedTypes = samplingSettings.ExcludedTypes == null
                     ? null
-                    : string.Join(",", samplingSettings.ExcludedTypes);
+                    : string.Join(";", samplingSettings.ExcludedTypes);
 
                 // Percentage is known non-null here because the range pattern above fails on null.
                 builder
