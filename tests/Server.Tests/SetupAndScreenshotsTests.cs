@@ -56,5 +56,7 @@ public class SetupAndScreenshotsTests(ServerFactory factory) : IClassFixture<Ser
         var client = factory.CreateClient("plain@example.com", "pass");
         Assert.Equal(HttpStatusCode.Forbidden, (await client.GetAsync(Screenshots)).StatusCode);
         Assert.Equal(HttpStatusCode.Forbidden, (await client.GetAsync("/ui-api/setup")).StatusCode);
+        Assert.Equal(HttpStatusCode.Forbidden, (await client.PostAsync("/ui-api/setup", null)).StatusCode);
+        Assert.Equal(HttpStatusCode.Forbidden, (await client.GetAsync("/ui-api/setup/checkUser?clientUsername=" + ServerFactory.AdminName)).StatusCode);
     }
 }

@@ -51,7 +51,7 @@ public partial class UserService : IUserService {
             throw new ArgumentException("UnlockUser arguments are missing.");
         }
 
-        var users = await _userDatabase.GetAsync(UserDatabaseQuery.All.WithUserTypeAndKey(manicTimeUser.UserType, manicTimeUser.UserKey), CancellationToken.None).ConfigureAwait(false);
+        var users = await _userDatabase.GetAsync(UserDatabaseQuery.All.WithUserTypeAndKey(manicTimeUser.UserType, manicTimeUser.UserKey), cancellationToken).ConfigureAwait(false);
         var foundUser = users.SingleOrDefault();
         // Returns null both when no user matches and when the stored lock secret is absent or
         // differs from the supplied one, so callers cannot tell an unknown user from a wrong
