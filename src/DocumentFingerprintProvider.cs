@@ -33,9 +33,9 @@ internal class DocumentFingerprintProvider
         var metadatas = await _db.GetMetadataAsync(TimeSheetDocumentType.Id, DocumentQuery.All, CancellationToken.None)
             .ToArrayAsync()
             .ConfigureAwait(false);
-        var latestModificationTime = metadatas.MinBy(a => a.UpdatedUtcTime)?.UpdatedUtcTime;
-        DateOnly? timeSheetDay = latestModificationTime.HasValue
-            ? DateOnly.FromDateTime(latestModificationTime.Value)
+        var earliestModificationTime = metadatas.MinBy(a => a.UpdatedUtcTime)?.UpdatedUtcTime;
+        DateOnly? timeSheetDay = earliestModificationTime.HasValue
+            ? DateOnly.FromDateTime(earliestModificationTime.Value)
             : null;
         
         // With no timesheet metadata the key stays null.

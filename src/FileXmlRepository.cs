@@ -40,7 +40,7 @@ internal class FileXmlRepository : IXmlRepository
         return directoryInfo
             .EnumerateFileSystemInfos(@"*.xml", SearchOption.TopDirectoryOnly)
             .Select(ReadFileElement)
-            .Where(static me => me != null)
+            .Where(static element => element != null)
             .Cast<XElement>()
             .ToArray();
     }

@@ -26,7 +26,7 @@ internal static class XmlAesCrypto
         _ivGetter = () => iv;
     }
 
-    public static byte[] Encrypt(XElement me)
+    public static byte[] Encrypt(XElement element)
     {
         if (_keyGetter == null || _ivGetter == null)
             throw new InvalidOperationException(@"Missing IV and/or KEY.");
@@ -34,12 +34,12 @@ internal static class XmlAesCrypto
         using (var aes = Aes.Create())
         using (var encryptor = aes.CreateEncryptor(_keyGetter(), _ivGetter()))
         using (var memStream = new MemoryStream())
-        using (var criptoStream = new CryptoStream(memStream, encryptor, CryptoStreamMode.Write))
+        using (var cryptoStream = new CryptoStream(memStream, encryptor, CryptoStreamMode.Write))
         {
-            me.Save(criptoStream);
+            element.Save(cryptoStream);
             // Writes the final padded block; without it the tail of the XML would be missing from
             // the buffer.
-            criptoStream.FlushFinalBlock();
+            cryptoStream.FlushFinalBlock();
             byte[]? retVal = memStream.ToArray();
             memStream.Position = 0;
             return retVal;
@@ -54,12 +54,12 @@ internal static class XmlAesCrypto
         using (var aes = Aes.Create())
         using (var decryptor = aes.CreateDecryptor(_keyGetter(), _ivGetter()))
         using (var memStream = new MemoryStream())
-        using (var criptoStream = new CryptoStream(memStream, decryptor, CryptoStreamMode.Write))
+        using (var cryptoStream = new CryptoStream(memStream, decryptor, CryptoStreamMode.Write))
         {
             // Decryption runs in write mode so the plaintext lands in memStream; a wrong key or
             // corrupt input throws here or in FlushFinalBlock.
-            criptoStream.Write(input);
-            criptoStream.FlushFinalBlock();
+            cryptoStream.Write(input);
+            cryptoStream.FlushFinalBlock();
             // Rewind so XElement.Load reads the decrypted XML from the start.
             memStream.Position = 0;
             var retVal = XElement.Load(memStream);

@@ -45,13 +45,13 @@ namespace Oblatix.ManicTime.Server.AppInsights
 
                 // These types go to the sampler's excluded-types argument, a list separated by ';',
                 // so they are never sampled.
-                string? includedTypes = samplingSettings.ExcludedTypes == null
+                string? excludedTypes = samplingSettings.ExcludedTypes == null
                     ? null
                     : string.Join(";", samplingSettings.ExcludedTypes);
 
                 // Percentage is known non-null here because the range pattern above fails on null.
                 builder
-                    .UseSampling((double)samplingSettings.Percentage!, includedTypes, null)
+                    .UseSampling((double)samplingSettings.Percentage!, excludedTypes, null)
                     .Build();
 
                 app.ApplicationServices.GetService<ILoggerFactory>()

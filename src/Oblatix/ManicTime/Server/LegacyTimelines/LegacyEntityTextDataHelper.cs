@@ -47,9 +47,9 @@ namespace Oblatix.ManicTime.Server.LegacyTimelines
             }
         }
 
-        public static string GetTextDataFromActivity(string schemaName, string entityTypeName, int? relactedActivityId, string activityNotes, ExpandoObject other)
+        public static string GetTextDataFromActivity(string schemaName, string entityTypeName, int? relatedActivityId, string activityNotes, ExpandoObject other)
         {
-            return GetTextData(schemaName, entityTypeName, relactedActivityId, activityNotes, other);
+            return GetTextData(schemaName, entityTypeName, relatedActivityId, activityNotes, other);
         }
 
         public static string GetTextDataFromGroup(string schemaName, string entityTypeName, ExpandoObject other)
@@ -57,10 +57,10 @@ namespace Oblatix.ManicTime.Server.LegacyTimelines
             return GetTextData(schemaName, entityTypeName, null, null, other);
         }
 
-        private static string GetTextData(string schemaName, string entityTypeName, int? relactedActivityId, string activityNotes, ExpandoObject other)
+        private static string GetTextData(string schemaName, string entityTypeName, int? relatedActivityId, string activityNotes, ExpandoObject other)
         {
             // With nothing to write, null is returned instead of an empty root element.
-            if ((other == null || !other.Any()) && relactedActivityId == null && activityNotes == null)
+            if ((other == null || !other.Any()) && relatedActivityId == null && activityNotes == null)
             {
                 return null;
             }
@@ -76,9 +76,9 @@ namespace Oblatix.ManicTime.Server.LegacyTimelines
             // in the element order.
             var pairs = (other ?? Enumerable.Empty<KeyValuePair<string, object>>());
 
-            if (relactedActivityId != null)
+            if (relatedActivityId != null)
             {
-                pairs = pairs.Append(new KeyValuePair<string, object>("RelatedActivityId", relactedActivityId.Value));
+                pairs = pairs.Append(new KeyValuePair<string, object>("RelatedActivityId", relatedActivityId.Value));
             }
 
             if (activityNotes != null)

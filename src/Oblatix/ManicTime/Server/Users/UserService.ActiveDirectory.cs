@@ -19,7 +19,7 @@ namespace Oblatix.ManicTime.Server.Users
         public async Task UpdateNamesFromActiveDirectoryAsync(IEnumerable<ServerUser> users,
             CancellationToken cancellationToken)
         {
-            using var d = Profiler.Task("UserService.UpdateNamesFromActiveDirectory");
+            using var _ = Profiler.Task("UserService.UpdateNamesFromActiveDirectory");
             // Users are updated one after another, each waiting on its own directory lookup of up
             // to 30 seconds.
             foreach (var user in users)
@@ -31,7 +31,7 @@ namespace Oblatix.ManicTime.Server.Users
         [SupportedOSPlatform("windows")]
         public async Task UpdateUserDetailsFromActiveDirectoryAsync(ServerUser user, CancellationToken cancellationToken)
         {
-            using var d = Profiler.Task("UserService.UpdateNameFromActiveDirectory");
+            using var _ = Profiler.Task("UserService.UpdateNameFromActiveDirectory");
             // The account is looked up by security id only under Windows authentication; otherwise
             // the user is left unchanged.
             var windowsUser = _globalAppSettings.GetSnapshot().AuthenticationType() == "Windows"

@@ -50,9 +50,9 @@ public partial class UserService : IUserService
 	private async Task<Dictionary<int, IReadOnlySet<ServerUserOperation>>> GetUsersOperationsAsync(int currentUserId, IEnumerable<ServerUser> users, CancellationToken cancellationToken)
 	{
 		var authenticationType = _globalAppSettings.GetSnapshot().AuthenticationType();
-		// The result of the license check is passed as the builder's unlimited-users flag.
-		var isUnlimitedUsers = await IsUserCountBelowLicenseLimitAsync(cancellationToken).ConfigureAwait(false);
-		var usersOperationBuilder = new UsersAllowedOperationsBuilder(new UserAllowedOperationsBuilder(authenticationType, currentUserId, isUnlimitedUsers));
+		// The licence seat check decides whether archived users may be activated.
+		var isUserCountBelowLicenseLimit = await IsUserCountBelowLicenseLimitAsync(cancellationToken).ConfigureAwait(false);
+		var usersOperationBuilder = new UsersAllowedOperationsBuilder(new UserAllowedOperationsBuilder(authenticationType, currentUserId, isUserCountBelowLicenseLimit));
 		// ToDictionary throws if two users share a UserId.
 		return users.ToDictionary(a => a.UserId, a => usersOperationBuilder.GetUserAllOperations(a));
 	}

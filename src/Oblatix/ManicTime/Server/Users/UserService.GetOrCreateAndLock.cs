@@ -112,16 +112,16 @@ namespace Oblatix.ManicTime.Server.Users
          
             // The direct cast throws InvalidCastException for any source that is not a
             // ManicTimeUser.
-            var manicTimeUser2 = (ManicTimeUser)user;
-            if (string.IsNullOrEmpty(manicTimeUser2.LockSecret))
+            var manicTimeUser = (ManicTimeUser)user;
+            if (string.IsNullOrEmpty(manicTimeUser.LockSecret))
                 throw new ArgumentException("LockUser arguments are missing.");
 
-            var users = await _userDatabase.GetAsync(UserDatabaseQuery.All.WithUserTypeAndKey(manicTimeUser2.UserType, manicTimeUser2.UserKey), cancellationToken).ConfigureAwait(false);
+            var users = await _userDatabase.GetAsync(UserDatabaseQuery.All.WithUserTypeAndKey(manicTimeUser.UserType, manicTimeUser.UserKey), cancellationToken).ConfigureAwait(false);
             var serverUser = users.SingleOrDefault();
             if (serverUser == null)
                 return null;
 
-            var lockedUser = serverUser.Lock(SecretEncoder.Encode(manicTimeUser2.LockSecret));
+            var lockedUser = serverUser.Lock(SecretEncoder.Encode(manicTimeUser.LockSecret));
             return await _userDatabase.SaveAsync(lockedUser, cancellationToken).ConfigureAwait(false);
         }
     }

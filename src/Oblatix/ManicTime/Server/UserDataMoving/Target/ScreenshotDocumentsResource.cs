@@ -14,10 +14,10 @@ public class ScreenshotDocumentsResource
     public DateTimeOffset ScreenshotTime { get; set; }
     public long Sequence { get; set; }
 
-    public static ScreenshotDocumentsResource Create(string? OpenIdConnectUserId, string? environmentId,
+    public static ScreenshotDocumentsResource Create(string? openIdConnectUserId, string? environmentId,
         DateTimeOffset screenshotTime,
         long sequence)
     {
-        return new ScreenshotDocumentsResource { OpenIdConnectUserId = OpenIdConnectUserId, EnvironmentId = environmentId, ScreenshotTime = screenshotTime, Sequence = sequence };
+        return new ScreenshotDocumentsResource { OpenIdConnectUserId = openIdConnectUserId, EnvironmentId = environmentId, ScreenshotTime = screenshotTime, Sequence = sequence };
     }
 }

@@ -81,7 +81,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.License
                 LicenseKey = license.Key.Secret,
                 FreeUpgradeExpirationDate = license.Details.ExpiresOn?.ToDateTime(TimeOnly.MinValue),
                 Quantity = license.Details.SeatCount,
-                LicenseKeyHash = license.Details.CustomerName
+                LicenseKeyHash = license.Details.LicenseKeyHash
             };
 
             return licenseModel;
