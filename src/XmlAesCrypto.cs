@@ -62,9 +62,7 @@ internal static class XmlAesCrypto
             cryptoStream.FlushFinalBlock();
             // Rewind so XElement.Load reads the decrypted XML from the start.
             memStream.Position = 0;
-            var retVal = XElement.Load(memStream);
-
-            return retVal;
+            return XElement.Load(memStream);
         }
     }
 }

@@ -43,12 +43,9 @@ namespace Oblatix.ManicTime.Server.AppInsights
         {
             if (_excludedMinSeverityLevel.HasValue && telemetry is TraceTelemetry traceTelemetry)
             {
-                SeverityLevel? severityLevel = traceTelemetry.SeverityLevel;
-                SeverityLevel? excludedMinSeverityLevel = _excludedMinSeverityLevel;
-
                 // A trace with no severity compares false against the lifted nullable operator, so
                 // it is not kept.
-                return severityLevel >= excludedMinSeverityLevel;
+                return traceTelemetry.SeverityLevel >= _excludedMinSeverityLevel;
             }
 
             return false;

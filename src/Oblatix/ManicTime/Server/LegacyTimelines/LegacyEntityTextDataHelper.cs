@@ -42,7 +42,7 @@ namespace Oblatix.ManicTime.Server.LegacyTimelines
                     element.Name.LocalName.ToCamelCase(),
                     element.Name.LocalName == "RelatedActivityId" && Int32.TryParse(element.Value, out var relatedActivityId)
                         ? relatedActivityId
-                        : (object)element.Value
+                        : element.Value
                 );
             }
         }

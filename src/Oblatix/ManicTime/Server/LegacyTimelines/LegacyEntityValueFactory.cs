@@ -34,7 +34,7 @@ namespace Oblatix.ManicTime.Server.LegacyTimelines
                     .Append(new KeyValuePair<string, object>("skipColor", group.SkipColor))
                     .Append(new KeyValuePair<string, object>("icon16", group.Icon16))
                     .Append(new KeyValuePair<string, object>("icon32", group.Icon32))
-                    .Append(new KeyValuePair<string, object>("folderId", group.FolderId != null ? folders[group.FolderId].EntityId : (int?)null))
+                    .Append(new KeyValuePair<string, object>("folderId", group.FolderId != null ? folders[group.FolderId].EntityId : null))
                     .Append(new KeyValuePair<string, object>("key", group.DisplayKey))
                     .ToArray()
             );
@@ -64,8 +64,8 @@ namespace Oblatix.ManicTime.Server.LegacyTimelines
                 (
                     LegacyEntityTextDataHelper.GetValuesFromTextData(activity.TextData)
                         .Append(new KeyValuePair<string, object>("name", setName ? activity.DisplayName : null))
-                        .Append(new KeyValuePair<string, object>("groupId", activity.GroupId != null ? groups[activity.GroupId].EntityId : (int?)null))
-                        .Append(new KeyValuePair<string, object>("groupListId", activity.GroupListId != null ? groupLists[activity.GroupListId].EntityId : (int?)null))
+                        .Append(new KeyValuePair<string, object>("groupId", activity.GroupId != null ? groups[activity.GroupId].EntityId : null))
+                        .Append(new KeyValuePair<string, object>("groupListId", activity.GroupListId != null ? groupLists[activity.GroupListId].EntityId : null))
                         .Append(new KeyValuePair<string, object>("isActive", activity.IsActive))
                         .Append(period.CreateFieldValue())
                         .ToArray()

@@ -43,8 +43,7 @@ public partial class UserService : IUserService
 	{
 		using var _ = Profiler.Task();
 		var users = await _userDatabase.GetAsync(UserDatabaseQuery.All.WithUserTypeAndKey(userSource.UserType, userSource.UserKey), cancellationToken).ConfigureAwait(false);
-		var user = users.SingleOrDefault();
-		return user;
+		return users.SingleOrDefault();
 	}
 
 	private async Task<Dictionary<int, IReadOnlySet<ServerUserOperation>>> GetUsersOperationsAsync(int currentUserId, IEnumerable<ServerUser> users, CancellationToken cancellationToken)

@@ -87,9 +87,7 @@ public partial class UserService : IUserService
 
             var modifiedUser = user.ResetPassword(password, token, cookieSecret);
 
-            var savedUser = await _userDatabase.SaveAsync(modifiedUser, cancellationToken).ConfigureAwait(false);
-
-            return savedUser;
+            return await _userDatabase.SaveAsync(modifiedUser, cancellationToken).ConfigureAwait(false);
         }
     }
 }

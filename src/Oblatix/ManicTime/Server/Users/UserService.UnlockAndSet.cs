@@ -35,9 +35,7 @@ public partial class UserService : IUserService {
         // ResetPasswordHard returns the changed user, and only that returned instance is saved and
         // passed back.
         user = user.ResetPasswordHard(passwordHash, token, cookie);
-        user = await _userDatabase.SaveAsync(user, cancellationToken).ConfigureAwait(false);
-
-        return user;
+        return await _userDatabase.SaveAsync(user, cancellationToken).ConfigureAwait(false);
     }
 
     public async Task<ServerUser> UnlockUserAsync(IUserSource user, CancellationToken cancellationToken) {
@@ -65,9 +63,7 @@ public partial class UserService : IUserService {
         var cookie = SecretEncoder.Encode(manicTimeUser.CookieSecret);
 
         foundUser = foundUser.Unlock(passwordHash, token, cookie);
-        foundUser = await _userDatabase.SaveAsync(foundUser, cancellationToken).ConfigureAwait(false);
-
-        return foundUser;
+        return await _userDatabase.SaveAsync(foundUser, cancellationToken).ConfigureAwait(false);
     }
 
     public async Task SetMailErrorAsync(int userId, string mailError, CancellationToken cancellationToken) {
@@ -106,8 +102,6 @@ public partial class UserService : IUserService {
         }
 
         user = user.SetPrimaryTeamId(primaryTeamId);
-        user = await _userDatabase.SaveAsync(user, cancellationToken).ConfigureAwait(false);
-
-        return user;
+        return await _userDatabase.SaveAsync(user, cancellationToken).ConfigureAwait(false);
     }
 }

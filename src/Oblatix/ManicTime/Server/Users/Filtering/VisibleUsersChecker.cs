@@ -33,10 +33,9 @@ public class VisibleUsersChecker
     /// </summary>
     public async Task<ServerUser[]> GetAllUsersVisibleToCurrentUserAsync(CancellationToken cancellationToken = default)
     {
-        var result = await GetUsersVisibleToCurrentUserAsync(
+        return await GetUsersVisibleToCurrentUserAsync(
             userIdsToCheck: null,
             cancellationToken).ConfigureAwait(false);
-        return result;
     }
     
     /// <summary>

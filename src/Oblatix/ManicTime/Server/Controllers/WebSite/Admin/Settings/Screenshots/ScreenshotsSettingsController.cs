@@ -50,9 +50,8 @@ public class ScreenshotsSettingsController : Controller
         int? daysLimitValue)
     {
         _authorizationTokenAccessor.Token.AssertAuthorized(Operation.EditScreenshotsSettings);
-        var appSettingsSnapshot = _appSettingsSnapshot;
 
-        bool isScreenshotInDatabase = appSettingsSnapshot.AuthenticationType() != "OpenIdConnect";
+        bool isScreenshotInDatabase = _appSettingsSnapshot.AuthenticationType() != "OpenIdConnect";
         if (!isScreenshotInDatabase)
         {
             return;

@@ -83,8 +83,7 @@ public class SetupController : Controller
                 return ClientValidStatus.Invalid;
             }
 
-            bool updatePassword = updateClientPassword;
-            if (!updatePassword)
+            if (!updateClientPassword)
             {
                 // The password has not been changed, so we get the current password from the database in order to preserve it.
                 DeploymentFileDto? dto = _globalAppSettings.GetSnapshot().GetDeploymentContent();

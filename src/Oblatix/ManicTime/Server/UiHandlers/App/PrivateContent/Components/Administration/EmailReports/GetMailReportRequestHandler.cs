@@ -32,10 +32,9 @@ public class GetMailReportRequestHandler : IRequestHandler<GetMailReportRequest,
 
     public async Task<GetMailReportResponse> Handle(GetMailReportRequest request, CancellationToken cancellationToken)
     {
-        var token = _authorizationTokenAccessor.Token;
         // Uses the same operation check as the settings list, so both screens share one
         // permission.
-        token.AssertAuthorized(Operation.EditEmailReportsSettings);
+        _authorizationTokenAccessor.Token.AssertAuthorized(Operation.EditEmailReportsSettings);
         var mailingSettings = new EmailReportsSettings(_appSettings.GetSnapshot(null, false));
         // Builds models for every report and filters afterwards, so the lookup only sees reports
         // that produced a model.

@@ -39,15 +39,13 @@ public class GetMailingSettingsRequestHandler : IRequestHandler<GetMailingSettin
 
     public async Task<GetMailingSettingsResponse> Handle(GetMailingSettingsRequest request, CancellationToken cancellationToken)
     {
-        var token = _authorizationTokenAccessor.Token;
         // Runs before any data is read, so a caller without this operation gets nothing back.
-        token.AssertAuthorized(Operation.EditEmailReportsSettings);
+        _authorizationTokenAccessor.Token.AssertAuthorized(Operation.EditEmailReportsSettings);
         var userPickerData = await _userPickerUsersAndTeamsProvider.Get(cancellationToken).ConfigureAwait(false);
         // Mailing flag and reports come from one settings snapshot, so they are read consistently
         // with each other.
         var mailingSettings = new EmailReportsSettings(_appSettings.GetSnapshot(null, false));
-        var mailingEnabled = mailingSettings.MailingEnabled;
         var models = await _emailReportModelFactory.CreateModelsAsync(mailingSettings.MailReports, cancellationToken);
-        return new GetMailingSettingsResponse(mailingEnabled, models, userPickerData);
+        return new GetMailingSettingsResponse(mailingSettings.MailingEnabled, models, userPickerData);
     }
 }
